@@ -434,7 +434,7 @@ namespace Diagnostics.Logging.Applet
 		internal virtual void LogLoggingLevelChange(Log log, int loggingLevel)
 		{
 			LogString(log, Thread.CurrentThread.Name, this.GetType().ToString(), 
-				Log.INFORMATION, "Log " + log.Name + 
+				Log.LOG_LEVEL_INFO, "Log " + log.Name + 
 				" is logging at level " + loggingLevel);
 		}
 
@@ -444,7 +444,7 @@ namespace Diagnostics.Logging.Applet
 		/// </summary>
 		protected virtual void NotifyLogClosed(Log log)
 		{
-		  LoggingMethod.LogEntry entry = new LogEntry(log, Thread.CurrentThread.Name, this.GetType().ToString(), Log.INFORMATION,
+		  LoggingMethod.LogEntry entry = new LogEntry(log, Thread.CurrentThread.Name, this.GetType().ToString(), Log.LOG_LEVEL_INFO,
 			  DateTime.Now,
 			  "Log " + log.Name + " closed");
 			  
@@ -459,13 +459,13 @@ namespace Diagnostics.Logging.Applet
 		  string instName = logManager.GetBaseProperty(log, "instanceName");
 		  string instVer = logManager.GetBaseProperty(log, "instanceVersion");
 
-		  LoggingMethod.LogEntry entry = new LoggingMethod.LogEntry(log, Thread.CurrentThread.Name, this.GetType().ToString(), Log.INFORMATION,
+		  LoggingMethod.LogEntry entry = new LoggingMethod.LogEntry(log, Thread.CurrentThread.Name, this.GetType().ToString(), Log.LOG_LEVEL_INFO,
 			  DateTime.Now,
 			  "Log " + log.Name + " opened for " + appName + " version " + appVer + ".  Instance name = " + instName + ", Instance version = " + instVer);
 		  WriteLogEntry(entry);
 
 		  // log the level that we're at...
-		  entry = new LoggingMethod.LogEntry(log, Thread.CurrentThread.Name, this.GetType().ToString(), Log.INFORMATION,
+		  entry = new LoggingMethod.LogEntry(log, Thread.CurrentThread.Name, this.GetType().ToString(), Log.LOG_LEVEL_INFO,
 			  DateTime.Now,
 			  "Log " + log.Name + " is logging at level " + log.LoggingLevel);
 		  WriteLogEntry(entry);
@@ -479,7 +479,7 @@ namespace Diagnostics.Logging.Applet
 		  string instName = logManager.GetBaseProperty(log, "instanceName");
 		  string instVer = logManager.GetBaseProperty(log, "instanceVersion");
 
-		  LoggingMethod.LogEntry entry = new LoggingMethod.LogEntry(log, Thread.CurrentThread.Name, this.GetType().ToString(), Log.INFORMATION,
+		  LoggingMethod.LogEntry entry = new LoggingMethod.LogEntry(log, Thread.CurrentThread.Name, this.GetType().ToString(), Log.LOG_LEVEL_INFO,
 			  DateTime.Now,
 			  "Logging device for " + log.Name + " opened for " + appName + " version " + appVer + ".  Instance name = " + instName + ", Instance version = " + instVer);
 		  WriteLogEntry(entry);
