@@ -576,9 +576,8 @@ namespace Diagnostics.Logging.Applet
 					separatorIndex = filespec.LastIndexOf('/');
 				string filepath = filespec.Substring(0, separatorIndex);
 				string filename = filespec.Substring(separatorIndex+1);
-				// Splits at the first dot, so a stem that contains a dot yields the wrong pattern
-				// and nothing matches.
-				separatorIndex = filename.IndexOf('.');
+				// Splits at the extension's dot, the last one, so a stem may hold dots.
+				separatorIndex = filename.LastIndexOf('.');
 				string fileextension = filename.Substring(separatorIndex);
 				filename = filename.Substring(0, separatorIndex);
 				if(!Directory.Exists(filepath))

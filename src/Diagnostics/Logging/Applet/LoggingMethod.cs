@@ -27,7 +27,7 @@ namespace Diagnostics.Logging.Applet
 		//***************************************
 		protected static string[] m_LogLevel = new string[] 
 		                                              {"Trace", "Detail", "Instrument Message",
-		                                              "Info", "Warning", "Error", "Critical Error"};
+		                                              "Info", "Warning", "Error", "Critical Error", "Always"};
 
 		protected LogWriter m_LogWriter;
 		protected bool      IsManagerPropertyChanged = false;
