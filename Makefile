@@ -13,6 +13,7 @@ stubs/bin/lib%.so: stubs/%.c
 	gcc -shared -fPIC -O2 -Wall -o $@ $< -ldl
 
 test: $(STUBS)
+	dotnet build example
 	dotnet build tests/Pelrevan.Tests
 	LD_PRELOAD=$(SHIM) dotnet test --no-build tests/Pelrevan.Tests
 
