@@ -43,8 +43,9 @@ namespace Pelrevan.Example
 				int exitCode = 0;
 				foreach (string command in args)
 				{
-					Console.WriteLine(ResourceConexCC.Info_start_CMD + command);
-					log.EquipmentMessage(instruments[0].ComPort, ResourceConexCC.Info_start_CMD + command, command);
+					string sent = ResourceConexCC.Info_start_CMD + command;
+					Console.WriteLine(sent);
+					log.EquipmentMessage(instruments[0].ComPort, sent, command);
 					StringBuilder reply = new StringBuilder();
 					error = command.EndsWith(ResourceConexCC.QMark) ? vcp.Query(command, ref reply) : vcp.Write(command);
 					if (error != VCPWrap.NO_ERROR)
