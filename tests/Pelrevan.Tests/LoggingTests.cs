@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using Diagnostics.Logging.Applet;
 using Xunit;
 
@@ -111,6 +112,8 @@ namespace Pelrevan.Tests
         [Fact]
         public void DeactivatingALogDropsEntriesUntilAnActiveLevelReopensIt()
         {
+            LogManager.Instance.SetBaseProperty("Off", LogManager.PROPERTY_LOGGING_LEVEL, Log.LOG_LEVEL_DEACTIVATE.ToString());
+            Assert.False(LogManager.Instance.GetLog("Off").Open);
             Log log = LogManager.Instance.GetLog("Toggle");
             log.LoggingLevel = Log.LOG_LEVEL_DEACTIVATE;
             Assert.False(log.Open);
@@ -123,8 +126,28 @@ namespace Pelrevan.Tests
 
             string[] lines = Entries();
             Assert.Contains(lines, l => l.Contains("<![CDATA[Log Toggle closed]]>"));
+            Assert.DoesNotContain(lines, l => l.Contains("logname=\"Off\""));
             Assert.DoesNotContain(lines, l => l.Contains("while closed"));
             Assert.Contains(lines, l => l.Contains("after reopening"));
+        }
+
+        [Fact]
+        public void PropertiesAreSetWhileAnotherThreadAddsLogs()
+        {
+            Task adding = Task.Run(() =>
+            {
+                for (int i = 0; i < 200; i++)
+                {
+                    LogManager.Instance.GetLog("Added" + i);
+                }
+            });
+            while (!adding.IsCompleted)
+            {
+                Set(LogManager.PROPERTY_APPLICATION_VERSION, "2.1");
+                LogManager.Instance.SetBaseProperty("Added0", LogManager.PROPERTY_APPLICATION_VERSION, "2.1");
+            }
+            adding.Wait();
+            Assert.Equal("2.1", LogManager.Instance.GetBaseProperty(LogManager.Instance.GetLog("Added199"), LogManager.PROPERTY_APPLICATION_VERSION));
         }
 
         [Fact]

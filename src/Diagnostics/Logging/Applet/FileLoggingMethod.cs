@@ -200,6 +200,12 @@ namespace Diagnostics.Logging.Applet
 			{
 				lock (this) 
 				{
+					// Closed by another thread since the caller's check: the same race as a disposed
+					// stream, reported the same way.
+					if (m_PrintStream == null)
+					{
+						throw new ObjectDisposedException(m_LogFileName);
+					}
 					m_PrintStream.WriteLine(xmlLogEntry);
 					m_PrintStream.Flush();
 					// Approximate byte count: assumes one byte per character plus a two-character
@@ -406,27 +412,34 @@ namespace Diagnostics.Logging.Applet
 				return;
 			}
 
-			// Initialize if it hasn't yet been initialized...
-			if (_logDevice.DeviceClosed && _logDevice.DeviceClosedSync) 
+			// Initialize if it hasn't yet been initialized; checked again under the device's lock,
+			// so a second writer waits for the first to open it instead of starting it again.
+			if (_logDevice.DeviceClosed) 
 			{
-				try 
+				lock (_logDevice)
 				{
-					StartupLogging(log);
-				}
-				catch(Exception e) 
-				{
-					try 
+					if (_logDevice.DeviceClosedSync) 
 					{
-						lock(Console.Error) 
+						try 
 						{
-							// The entry that could not be written goes to stderr so it is not lost
-							// entirely.
-							Console.Error.WriteLine(xmlLogEntry);
+							StartupLogging(log);
+						}
+						catch(Exception e) 
+						{
+							try 
+							{
+								lock(Console.Error) 
+								{
+									// The entry that could not be written goes to stderr so it is not lost
+									// entirely.
+									Console.Error.WriteLine(xmlLogEntry);
+								}
+							}
+								// if any exceptions occur, we need to ignore them...
+							catch (Exception) {}
+							throw e;
 						}
 					}
-						// if any exceptions occur, we need to ignore them...
-					catch (Exception) {}
-					throw e;
 				}
 			}
 			if (this.GetPropertyChanged())

@@ -263,9 +263,12 @@ namespace Diagnostics.Logging.Applet
 					return null;
 				}
 
-				// Opened before it is stored, so the list only holds methods that were opened for
-				// this log. This happens even when the log is deactivated.
-				newLoggingMethod.OpenForLog(this);
+				// Opened before it is stored, unless the log is deactivated: leaving deactivate
+				// opens every stored method, as entering it closes them.
+				if (this.Open)
+				{
+					newLoggingMethod.OpenForLog(this);
+				}
 				this.m_LoggingMethods.Add(newLoggingMethod);
 
 				return newLoggingMethod;

@@ -60,11 +60,13 @@ namespace Diagnostics.Logging.Applet
 		{
 			get
 			{
-				// Lazy creation without a lock, so concurrent first calls may each construct a
-				// manager.
-				if (LogManager._singleton == null)
+				// Lazy creation under the class's lock, so concurrent first calls get one manager.
+				lock (typeof(LogManager))
 				{
-					LogManager._singleton = new LogManager();
+					if (LogManager._singleton == null)
+					{
+						LogManager._singleton = new LogManager();
+					}
 				}
 
 				return LogManager._singleton;
@@ -225,12 +227,16 @@ namespace Diagnostics.Logging.Applet
 
 		public virtual void SetBaseProperty(string name, string properyValue)
 		{
-			this._baseProperties[name] = properyValue;
-		    // Each log rereads its level; a log whose level value cannot be parsed throws here and
-		    // stops the loop.
-		    foreach (Log log in this.m_Logs)
+			// Under the manager's lock, as GetLog adds logs under it.
+			lock(this)
 			{
-				log.NotifyPropertyChanged();
+				this._baseProperties[name] = properyValue;
+			    // Each log rereads its level; a log whose level value cannot be parsed throws here and
+			    // stops the loop.
+			    foreach (Log log in this.m_Logs)
+				{
+					log.NotifyPropertyChanged();
+				}
 			}
 		}
 
@@ -243,12 +249,15 @@ namespace Diagnostics.Logging.Applet
 
 		public virtual void SetBaseProperty(string logName, string name, string propertyValue)
 		{
-			this._baseProperties[logName + "." + name] = propertyValue;
-		    foreach (Log log in this.m_Logs)
+			lock(this)
 			{
-				if (log.Name.Equals(logName))
+				this._baseProperties[logName + "." + name] = propertyValue;
+			    foreach (Log log in this.m_Logs)
 				{
-					log.NotifyPropertyChanged();
+					if (log.Name.Equals(logName))
+					{
+						log.NotifyPropertyChanged();
+					}
 				}
 			}
 		}

@@ -178,10 +178,10 @@ namespace Diagnostics.Logging.Applet
 							{
 								lock ( m_Queue.SyncRoot ) 
 								{
-									// Cancel may have run between the outer check and taking the
-									// lock; without this recheck the thread could wait forever
-									// after being cancelled.
-									if (!m_Cancelled) 
+									// Cancel or a new entry may have come between the outer check
+									// and taking the lock, its pulse already gone; without this
+									// recheck the thread could wait with the entry queued.
+									if (!m_Cancelled && m_Queue.Count == 0) 
 									{
 										Monitor.Wait( m_Queue.SyncRoot );
 									} 
