@@ -50,7 +50,7 @@ namespace System.Management
 		}
 	}
 
-	public class ManagementObjectCollection : IEnumerable
+	public class ManagementObjectCollection : IEnumerable, IDisposable
 	{
 		private readonly List<ManagementObject> m_Objects;
 
@@ -71,9 +71,14 @@ namespace System.Management
 		{
 			return m_Objects.GetEnumerator();
 		}
+
+		// The stand-in holds no unmanaged resources: Dispose has nothing to release.
+		public void Dispose()
+		{
+		}
 	}
 
-	public class ManagementObjectSearcher
+	public class ManagementObjectSearcher : IDisposable
 	{
 		private static readonly Regex s_Query = new Regex(
 			@"^\s*SELECT\s+\*\s+FROM\s+(\w+)(?:\s+WHERE\s+(\w+)\s*=\s*'((?:[^'\\]|\\.)*)')?\s*$", RegexOptions.IgnoreCase);
@@ -123,6 +128,10 @@ namespace System.Management
 				}
 			}
 			return new ManagementObjectCollection(objects);
+		}
+
+		public void Dispose()
+		{
 		}
 	}
 }

@@ -32,6 +32,7 @@ namespace Pelrevan.Tests
         {
             WriteClass("Win32_PNPEntity",
                 "DeviceID\tName",
+                @"USB\VID_104D&PID_3002\UNNAMED",
                 @"FTDIBUS\VID_104D+PID_3002+A1B2C3D4A\0000" + "\tUSB Serial Port (COM7)",
                 @"FTDIBUS\VID_0403+PID_6001+A9Z8Y7X6A\0000" + "\tUSB Serial Port (COM9)",
                 @"USB\VID_104D&PID_3002\A1B2C3D4A" + "\tUSB Serial Converter (COM5)",

@@ -1,6 +1,8 @@
 using System;
 using System.Linq;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using Pelrevan.Communication.VCP;
 using Xunit;
 
@@ -21,6 +23,13 @@ namespace Pelrevan.Tests
         {
             StringBuilder reply = new StringBuilder();
             Assert.Equal(VCPWrap.NO_ERROR, wrap.Query(command, ref reply));
+            return reply.ToString();
+        }
+
+        private static string SendAndWait(SerialCom com, string command)
+        {
+            StringBuilder reply = new StringBuilder();
+            Assert.Equal(SerialCom.NO_ERROR, com.SendAndWaitResponse(command, reply));
             return reply.ToString();
         }
 
@@ -97,13 +106,65 @@ namespace Pelrevan.Tests
         }
 
         [Fact]
-        public void CloseReleasesThePort()
+        public void CloseReleasesThePortOnceItsLastUserCloses()
         {
+            VCPWrap other = new VCPWrap();
+            Assert.Equal(VCPWrap.NO_ERROR, other.Open(_device.Port, 921600));
             Assert.Equal(VCPWrap.NO_ERROR, _wrap.Open(_device.Port, 921600));
             Assert.Equal(VCPWrap.NO_ERROR, _wrap.Close());
             Assert.False(_wrap.IsOpen());
-            Assert.Equal(0, Global_COM.GetPortCounter(_device.Port));
             Assert.Equal(ErrCodes.ERROR_CLIENT_ERROR, _wrap.Close());
+            Assert.Equal(1, Global_COM.GetPortCounter(_device.Port));
+            Assert.Equal("1VA" + Environment.NewLine, Query(other, "1VA?"));
+
+            Assert.Equal(VCPWrap.NO_ERROR, other.Close());
+            Assert.False(other.IsOpen());
+            Assert.Equal(0, Global_COM.GetPortCounter(_device.Port));
+        }
+
+        [Fact]
+        public void UsersOfOnePortTakeTurns()
+        {
+            VCPWrap other = new VCPWrap();
+            Assert.Equal(VCPWrap.NO_ERROR, _wrap.Open(_device.Port, 921600));
+            Assert.Equal(VCPWrap.NO_ERROR, other.Open(_device.Port, 921600));
+            _wrap.SetAttribute(_device.Port, VCPWrap.TIMEOUT, "300");
+            _wrap.Write("1PA5.25");
+            _wrap.Write("1VA0.4");
+            Task<string[]> positions = Task.Run(() => Enumerable.Range(0, 30).Select(i => Query(_wrap, "1PA?")).ToArray());
+            string[] velocities = Enumerable.Range(0, 30).Select(i => Query(other, "1VA?")).ToArray();
+
+            Assert.All(positions.Result, reply => Assert.Equal("1PA5.25" + Environment.NewLine, reply));
+            Assert.All(velocities, reply => Assert.Equal("1VA0.4" + Environment.NewLine, reply));
+            other.Close();
+        }
+
+        [Fact]
+        public void ACallThatWaitsTooLongForThePortTimesOutWithoutUsingIt()
+        {
+            SerialCom com = new SerialCom();
+            Assert.Equal(SerialCom.NO_ERROR, com.Open(_device.Port));
+            com.m_COMM.ReadTimeout = 3000;
+            Task<int> read = Task.Run(() => com.ReadResponse(new StringBuilder()));
+            Thread.Sleep(200);
+
+            Assert.Equal(SerialCom.ERR_TIMEOUT, com.SendCommand("1VA1"));
+            Assert.Equal(SerialCom.ERR_TIMEOUT, read.Result);
+            Assert.Equal("1VA" + Environment.NewLine, SendAndWait(com, "1VA?"));
+            com.Close();
+        }
+
+        [Fact]
+        public void ReadingFromADeviceThatWentAwayFailsAndFreesThePort()
+        {
+            SerialCom com = new SerialCom();
+            DeviceStandIn device = new DeviceStandIn(DeviceStandIn.TemporaryPort());
+            Assert.Equal(SerialCom.NO_ERROR, com.Open(device.Port));
+            device.Dispose();
+
+            Assert.Equal(SerialCom.ERR_PORT_NOT_OPENED, com.ReadResponse(new StringBuilder()));
+            com.Close();
+            Assert.False(com.IsOpened());
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.IO;
 using System.IO.Ports;
 using System.Threading;
@@ -53,6 +54,10 @@ namespace Pelrevan.Communication.VCP
         public int BAUDRATE_VCP = 921600;
 		private Semaphore m_semVCP;
 		private string m_strSerialPortName;
+        /// <summary>
+        /// semaphore of each port name, shared by all instances that open the port
+        /// </summary>
+        private static Hashtable m_PortSemaphores = new Hashtable();
 
         #region Communication Channel
         
@@ -120,6 +125,24 @@ namespace Pelrevan.Communication.VCP
             }
 
         }
+
+        /// <summary>
+        /// Takes the semaphore of port strPortName, so that all instances using one shared
+        /// SerialPort exclude each other
+        /// </summary>
+        /// <param name="strPortName"></param>
+        private void UsePortSemaphore(string strPortName)
+        {
+            lock (m_PortSemaphores)
+            {
+                if (!m_PortSemaphores.ContainsKey(strPortName))
+                {
+                    m_PortSemaphores.Add(strPortName, new Semaphore(SEMAPHORE_MAXIMUM_COUNT, SEMAPHORE_MAXIMUM_COUNT));
+                }
+                m_semVCP = (Semaphore)m_PortSemaphores[strPortName];
+            }
+        }
+
         /// <summary>
         /// Opens windows serial port with name strPort
         /// </summary>
@@ -130,6 +153,7 @@ namespace Pelrevan.Communication.VCP
             try
             {
 				m_strSerialPortName = strPortName;
+                UsePortSemaphore(strPortName);
                 // The instance is shared per port name. If the port is already open, configuration
                 // is skipped and the existing settings stay in force, including the baud rate of
                 // whoever opened it first.
@@ -201,6 +225,7 @@ namespace Pelrevan.Communication.VCP
             try
             {
                 m_strSerialPortName = strPortName;
+                UsePortSemaphore(strPortName);
                 m_COMM = Global_COM.GetSerialPortInstance(strPortName);
                 if ((m_COMM != null) && (!m_COMM.IsOpen))
                 {
@@ -274,16 +299,18 @@ namespace Pelrevan.Communication.VCP
                 {
                     // remove port from global com list
                     Global_COM.RemoveSerialPortInstance(m_strSerialPortName);
-                }
 
-                // close serial port
-                m_COMM.Close();
+                    // close serial port, once its last user closes it
+                    m_COMM.Close();
+                }
 
                 if (m_semVCP != null)
                 {
                     // release the semaphore
 				    m_semVCP.Release();
                 }
+                // this instance no longer uses the port, which others may still have open
+                m_COMM = null;
             }
         }
         /// <summary>
@@ -314,7 +341,10 @@ namespace Pelrevan.Communication.VCP
                     if (m_semVCP != null)
                     {
                         // wait until access to serial port is allowed
-                        m_semVCP.WaitOne(TIMEOUT_W);
+                        if (!m_semVCP.WaitOne(TIMEOUT_W))
+                        {
+                            return ERR_TIMEOUT;
+                        }
                         // this time out here is just a heuristic value
                         // because only one thread can access VCP at a time
                     }
@@ -367,6 +397,16 @@ namespace Pelrevan.Communication.VCP
 
                 return ERR_ARGUMENT_NULL;
             }
+            catch (IOException e)
+            {
+                // the device went away or its driver failed: release the semaphore
+                if (m_semVCP != null)
+                {
+                    m_semVCP.Release();
+                }
+
+                return ERR_PORT_NOT_OPENED;
+            }
         }
         /// <summary>
         /// Reads response from VCP
@@ -384,7 +424,10 @@ namespace Pelrevan.Communication.VCP
                     if (m_semVCP != null)
                     {
                         // wait until access to serial port is allowed
-                        m_semVCP.WaitOne(TIMEOUT_R);
+                        if (!m_semVCP.WaitOne(TIMEOUT_R))
+                        {
+                            return ERR_TIMEOUT;
+                        }
                         // this time out here is just a heuristic value
                         // because only one thread can access VCP at a time
                     }
@@ -491,6 +534,16 @@ namespace Pelrevan.Communication.VCP
 
                 return ERR_ARGUMENT_NULL;
             }
+            catch (IOException e)
+            {
+                // the device went away or its driver failed: release the semaphore
+                if (m_semVCP != null)
+                {
+                    m_semVCP.Release();
+                }
+
+                return ERR_PORT_NOT_OPENED;
+            }
         }
         /// <summary>
         /// Writes a command on VCP and reads response
@@ -508,7 +561,10 @@ namespace Pelrevan.Communication.VCP
                     if (m_semVCP != null)
                     {
                         // wait until access to serial port is allowed
-                        m_semVCP.WaitOne(7000);
+                        if (!m_semVCP.WaitOne(7000))
+                        {
+                            return ERR_TIMEOUT;
+                        }
                         // this time out here is just a heuristic value
                         // because only one thread can access VCP at a time
                     }
@@ -613,6 +669,16 @@ namespace Pelrevan.Communication.VCP
                 }
 
                 return ERR_ARGUMENT_NULL;
+            }
+            catch (IOException e)
+            {
+                // the device went away or its driver failed: release the semaphore
+                if (m_semVCP != null)
+                {
+                    m_semVCP.Release();
+                }
+
+                return ERR_PORT_NOT_OPENED;
             }
         }
 

@@ -209,6 +209,8 @@ namespace Pelrevan.Communication.VCP
                 {
                     bRetVal = true;
                 }
+                theCollection.Dispose();
+                theSearcher.Dispose();
             }
             catch
             {
@@ -252,7 +254,8 @@ namespace Pelrevan.Communication.VCP
                 {
                     // get basic values of device
                     DeviceID = theObject["DeviceID"].ToString();
-                    Name = theObject["Name"].ToString();
+                    // an entity may have no name: it counts as an empty one
+                    Name = Convert.ToString(theObject["Name"]);
 
                     // check if this is a pelrevan instrument
                     pelrevanInstrument = (DeviceID.Contains("VID_" + Utils.VID_PELREVAN));
@@ -338,6 +341,8 @@ namespace Pelrevan.Communication.VCP
                         }
                     }
                 }
+                theCollection.Dispose();
+                theSearcher.Dispose();
             }
             catch (Exception)
             {
