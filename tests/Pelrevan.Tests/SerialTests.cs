@@ -26,13 +26,6 @@ namespace Pelrevan.Tests
             return reply.ToString();
         }
 
-        private static string SendAndWait(SerialCom com, string command)
-        {
-            StringBuilder reply = new StringBuilder();
-            Assert.Equal(SerialCom.NO_ERROR, com.SendAndWaitResponse(command, reply));
-            return reply.ToString();
-        }
-
         [Fact]
         public void GetInstrumentsListsTheSerialPorts()
         {
@@ -150,7 +143,9 @@ namespace Pelrevan.Tests
 
             Assert.Equal(SerialCom.ERR_TIMEOUT, com.SendCommand("1VA1"));
             Assert.Equal(SerialCom.ERR_TIMEOUT, read.Result);
-            Assert.Equal("1VA" + Environment.NewLine, SendAndWait(com, "1VA?"));
+            StringBuilder reply = new StringBuilder();
+            Assert.Equal(SerialCom.NO_ERROR, com.SendAndWaitResponse("1VA?", reply));
+            Assert.Equal("1VA" + Environment.NewLine, reply.ToString());
             com.Close();
         }
 
