@@ -356,11 +356,11 @@ namespace Diagnostics.Logging.Applet
 			}
 			if (!logManager.HasBaseProperty(ROLLOVERONMIDNIGHT_PROPERTY)) 
 			{
-				logManager.SetBaseProperty(ROLLOVERONMIDNIGHT_PROPERTY, "true");
+				logManager.SetBaseProperty(ROLLOVERONMIDNIGHT_PROPERTY, DEFAULT_ROLLOVERONMIDNIGHT);
 			}
 			if (!logManager.HasBaseProperty(ROLLOVERONSTARTUP_PROPERTY)) 
 			{
-				logManager.SetBaseProperty(ROLLOVERONSTARTUP_PROPERTY, "true");
+				logManager.SetBaseProperty(ROLLOVERONSTARTUP_PROPERTY, DEFAULT_ROLLOVERONSTARTUP);
 			}
 			if (!logManager.HasBaseProperty(ROLLOVERAGELIMIT_PROPERTY)) 
 			{
