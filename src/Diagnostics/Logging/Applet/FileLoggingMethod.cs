@@ -155,23 +155,23 @@ namespace Diagnostics.Logging.Applet
 				string tempName = null;
 				if (m_IsLogFileShared) 
 				{
-					tempName = logManager.GetBaseProperty("instanceName");
+					tempName = logManager.GetBaseProperty(LogManager.PROPERTY_INSTANCE_NAME);
 				}
 				else 
 				{
-					tempName = logManager.GetBaseProperty(log, "instanceName", false);
+					tempName = logManager.GetBaseProperty(log, LogManager.PROPERTY_INSTANCE_NAME, false);
 				}
 
 				if ((tempName == null) || (tempName == ""))
 				{
 					if (!m_IsLogFileShared)
 					{
-						tempName = logManager.GetBaseProperty("instanceName");
+						tempName = logManager.GetBaseProperty(LogManager.PROPERTY_INSTANCE_NAME);
                             
 					}
 					if ((tempName == null) || (tempName == ""))
 					{
-						tempName = logManager.GetBaseProperty("applicationName");
+						tempName = logManager.GetBaseProperty(LogManager.PROPERTY_APPLICATION_NAME);
 					}
 					buf.Append(tempName);
 					if (!m_IsLogFileShared)

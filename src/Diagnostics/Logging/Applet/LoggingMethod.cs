@@ -454,10 +454,10 @@ namespace Diagnostics.Logging.Applet
 		protected virtual void NotifyLogOpened(Log log)
 		{
 		  LogManager logManager = LogManager.Instance;
-		  string appName = logManager.GetBaseProperty(log, "applicationName");
-		  string appVer = logManager.GetBaseProperty(log, "applicationVersion");
-		  string instName = logManager.GetBaseProperty(log, "instanceName");
-		  string instVer = logManager.GetBaseProperty(log, "instanceVersion");
+		  string appName = logManager.GetBaseProperty(log, LogManager.PROPERTY_APPLICATION_NAME);
+		  string appVer = logManager.GetBaseProperty(log, LogManager.PROPERTY_APPLICATION_VERSION);
+		  string instName = logManager.GetBaseProperty(log, LogManager.PROPERTY_INSTANCE_NAME);
+		  string instVer = logManager.GetBaseProperty(log, LogManager.PROPERTY_INSTANCE_VERSION);
 
 		  LoggingMethod.LogEntry entry = new LoggingMethod.LogEntry(log, Thread.CurrentThread.Name, this.GetType().ToString(), Log.LOG_LEVEL_INFO,
 			  DateTime.Now,
@@ -474,10 +474,10 @@ namespace Diagnostics.Logging.Applet
 		protected virtual void NotifyDeviceOpened(Log log)
 		{
 		  LogManager logManager = LogManager.Instance;
-		  string appName = logManager.GetBaseProperty(log, "applicationName");
-		  string appVer = logManager.GetBaseProperty(log, "applicationVersion");
-		  string instName = logManager.GetBaseProperty(log, "instanceName");
-		  string instVer = logManager.GetBaseProperty(log, "instanceVersion");
+		  string appName = logManager.GetBaseProperty(log, LogManager.PROPERTY_APPLICATION_NAME);
+		  string appVer = logManager.GetBaseProperty(log, LogManager.PROPERTY_APPLICATION_VERSION);
+		  string instName = logManager.GetBaseProperty(log, LogManager.PROPERTY_INSTANCE_NAME);
+		  string instVer = logManager.GetBaseProperty(log, LogManager.PROPERTY_INSTANCE_VERSION);
 
 		  LoggingMethod.LogEntry entry = new LoggingMethod.LogEntry(log, Thread.CurrentThread.Name, this.GetType().ToString(), Log.LOG_LEVEL_INFO,
 			  DateTime.Now,
