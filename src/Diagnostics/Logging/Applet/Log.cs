@@ -374,8 +374,7 @@ namespace Diagnostics.Logging.Applet
 					loggingMethod.CloseForLog(this);
 				}
 
-				System.Collections.ArrayList jExLogArray = this.m_LoggingMethods;
-				jExLogArray.RemoveRange(0, jExLogArray.Count);
+				this.m_LoggingMethods.RemoveRange(0, this.m_LoggingMethods.Count);
 			}
 		}
 

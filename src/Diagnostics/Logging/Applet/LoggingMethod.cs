@@ -401,11 +401,7 @@ namespace Diagnostics.Logging.Applet
 			}
 
 			// Invoked as a static method; a null result is returned as null rather than rejected.
-			object obj = instanceMethod.Invoke (cl, new object[0]);
-
-			LoggingMethod newLM = (LoggingMethod)obj;
-
-			return(newLM);
+			return((LoggingMethod)instanceMethod.Invoke(cl, new object[0]));
 		}
 
 		/// <summary>
