@@ -203,10 +203,10 @@ namespace Diagnostics.Logging.Applet
 			// old method opened for this log.
 			this.RemoveAllLoggingMethods();
 
-			levelString = manager.GetBaseProperty(this, LogManager.PROPERTY_LOGGING_METHOD);
+			string loggingMethodsString = manager.GetBaseProperty(this, LogManager.PROPERTY_LOGGING_METHOD);
 			// The property holds method names separated by semicolons; each is trimmed, so "A; B"
 			// adds A and B. An empty segment is still passed to AddLoggingMethod.
-			string[] loggingMethodNames = levelString.Split(new char[]{';'});
+			string[] loggingMethodNames = loggingMethodsString.Split(new char[]{';'});
 			for (int i = 0; i < loggingMethodNames.Length; ++i)
 			{
 				this.AddLoggingMethod(loggingMethodNames[i].Trim());
